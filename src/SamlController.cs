@@ -45,7 +45,8 @@ namespace asp_dotnet_core_web_test.Controllers
             {
                 // The certificate file is read again on every reply. A missing or unreadable file
                 // throws here and ends in the catch below.
-                var certRawData = new X509Certificate2("/var/cert/telrivia_peldanor.cer").GetRawCertData();
+                using var cert = new X509Certificate2("/var/cert/telrivia_peldanor.cer");
+                var certRawData = cert.GetRawCertData();
                 var certString = Convert.ToBase64String(certRawData);
                 logger.LogInformation(certString);
                 // Here Request is the controller's HTTP request, not the AuthRequest local in

@@ -33,8 +33,8 @@ namespace asp_dotnet_core_web_test.Controllers
 
             // The second URL is where the identity provider posts its reply. It must match this
             // controller's route plus "acs", which is the SamlAcs action below.
-            var Request = new Saml.AuthRequest("https://portal.example", "https://portal.example/api/auth/saml/acs");
-            return Redirect(Request.GetRedirectUrl(idpUrl, null));
+            var request = new Saml.AuthRequest("https://portal.example", "https://portal.example/api/auth/saml/acs");
+            return Redirect(request.GetRedirectUrl(idpUrl, null));
         }
 
         [AllowAnonymous]

@@ -15,9 +15,9 @@ namespace asp_dotnet_core_web_test.Controllers
     {
         private readonly ILogger<SamlController> logger;
 
-        public SamlController(ILogger<SamlController> lgr)
+        public SamlController(ILogger<SamlController> logger)
         {
-            this.logger = lgr;
+            this.logger = logger;
         }
 
         public IActionResult Index()

@@ -73,8 +73,8 @@ namespace asp_dotnet_core_web_test.Controllers
                     // Signin the identity      
                     
                     ClaimsIdentity identity = new ClaimsIdentity("PeldanorCookieAuthenticationScheme");
-                    identity.AddClaim(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", NameID));
-                    identity.AddClaim(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress", Email));
+                    identity.AddClaim(new Claim(ClaimTypes.Name, NameID));
+                    identity.AddClaim(new Claim(ClaimTypes.Email, Email));
 
                     // This uses the same scheme string as the identity above. The cookie carries
                     // just the name and e-mail claims, not the first name, last name or custom

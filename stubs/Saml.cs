@@ -1,5 +1,6 @@
 // Stands in for the AspNetSaml package, which the registry here does not serve.
 using System.IO.Compression;
+using System.Security.Claims;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Text;
@@ -26,7 +27,6 @@ namespace Saml
 
     public class Response
     {
-        private const string Claims = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/";
         private readonly X509Certificate2 certificate;
         private readonly XmlDocument xml = new() { PreserveWhitespace = true };
         private readonly XmlNamespaceManager ns;
@@ -52,8 +52,8 @@ namespace Saml
 
         public string GetCustomAttribute(string attr) => xml.SelectSingleNode($"//saml:Attribute[@Name='{attr}']/saml:AttributeValue", ns)?.InnerText;
 
-        public string GetEmail() => GetCustomAttribute(Claims + "emailaddress");
-        public string GetFirstName() => GetCustomAttribute(Claims + "givenname");
-        public string GetLastName() => GetCustomAttribute(Claims + "surname");
+        public string GetEmail() => GetCustomAttribute(ClaimTypes.Email);
+        public string GetFirstName() => GetCustomAttribute(ClaimTypes.GivenName);
+        public string GetLastName() => GetCustomAttribute(ClaimTypes.Surname);
     }
 }
